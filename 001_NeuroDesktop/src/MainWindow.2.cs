@@ -404,10 +404,10 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                         }
                     }
 
-                    // The import runs on the UI thread with replaceGroupedOriginal false.
+                    // The import runs on the UI thread with moveFromWindowsDesktop false.
                     await Dispatcher.InvokeAsync(async () =>
                         await ImportIntoNeuroAsync(sourcePath,
-                        replaceGroupedOriginal: false));
+                        moveFromWindowsDesktop: false));
                     return;
                 }
                 catch (IOException)

@@ -372,7 +372,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         ApplyMode(true);
         ApplyClockPreferences();
         ApplyIconSize();
-        ApplyFilesPanelState(animated: false);
+        ApplyFilesPanelState(animate: false);
         UpdateSettingsIconSizeSelection();
     }
 
