@@ -60,8 +60,6 @@ namespace System
 
         public int Value => value < 0 ? ~value : value;
         public bool IsFromEnd => value < 0;
-        public static Index Start => new(0);
-        public static Index End => new(0, fromEnd: true);
 
         public int GetOffset(int length) => IsFromEnd ? length - Value : Value;
 
@@ -73,15 +71,5 @@ namespace System
     {
         public Index Start { get; } = start;
         public Index End { get; } = end;
-        public static Range All => new(Index.Start, Index.End);
-
-        public static Range StartAt(Index start) => new(start, Index.End);
-        public static Range EndAt(Index end) => new(Index.Start, end);
-
-        public (int Offset, int Length) GetOffsetAndLength(int length)
-        {
-            int start = Start.GetOffset(length);
-            return (start, End.GetOffset(length) - start);
-        }
     }
 }

@@ -5,14 +5,17 @@ using Xunit;
 
 namespace NeuroDesktop.Tests.Installer;
 
-/// <summary>One Xvfb display for all installer tests; they run one after another in one class.</summary>
+/// <summary>
+/// One Xvfb display for all installer tests; they run one after another in one class. -noreset
+/// keeps it from resetting when its last client leaves, which refuses a client that starts meanwhile.
+/// </summary>
 public sealed class XvfbDisplay : IDisposable
 {
     readonly Process server;
 
     public XvfbDisplay()
     {
-        server = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1280x1024x24 -nolisten tcp") { RedirectStandardOutput = true })!;
+        server = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1280x1024x24 -nolisten tcp -noreset") { RedirectStandardOutput = true })!;
         Name = ":" + server.StandardOutput.ReadLine()!.Trim();
     }
 
@@ -71,10 +74,9 @@ public sealed class InstallerHost : IDisposable
 
     Process StartMono(string[] arguments)
     {
-        var info = new ProcessStartInfo("mono") { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var argument in arguments)
-            info.ArgumentList.Add(argument);
-        info.Environment["DISPLAY"] = display;
+        var info = OnDisplay("mono", arguments);
+        info.WorkingDirectory = Folder;
+        info.RedirectStandardError = true;
         info.Environment["HOME"] = Path.Combine(Folder, "home");
         info.Environment["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
         info.Environment["PATH"] = Path.Combine(Root, "stubs", "path") + ":" + Environment.GetEnvironmentVariable("PATH");
@@ -125,14 +127,19 @@ public sealed class InstallerHost : IDisposable
 
     string Xdotool(params string[] arguments)
     {
-        var info = new ProcessStartInfo("xdotool") { RedirectStandardOutput = true };
-        foreach (var argument in arguments)
-            info.ArgumentList.Add(argument);
-        info.Environment["DISPLAY"] = display;
-        using var process = Process.Start(info)!;
+        using var process = Process.Start(OnDisplay("xdotool", arguments))!;
         string output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         return output;
+    }
+
+    ProcessStartInfo OnDisplay(string program, string[] arguments)
+    {
+        var info = new ProcessStartInfo(program) { RedirectStandardOutput = true };
+        foreach (var argument in arguments)
+            info.ArgumentList.Add(argument);
+        info.Environment["DISPLAY"] = display;
+        return info;
     }
 
     public void Dispose()
