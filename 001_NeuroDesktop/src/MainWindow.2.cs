@@ -103,7 +103,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             foreach (var group in new[]
             {
                 "Shortcuts", "Images", "Documents", "Folders",
-                "Media", "Archives", "Other"
+                "Media", "Archives", "Installers", "Other"
             })
             {
                 string groupFolder = Path.Combine(NeuroLibraryFolder, group);
@@ -404,8 +404,9 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                         }
                     }
 
-                    // The import runs on the UI thread with moveFromWindowsDesktop false.
-                    await Dispatcher.InvokeAsync(async () =>
+                    // The import runs on the UI thread with moveFromWindowsDesktop false, and is
+                    // awaited to its end before the queue slot is released.
+                    await await Dispatcher.InvokeAsync(async () =>
                         await ImportIntoNeuroAsync(sourcePath,
                         moveFromWindowsDesktop: false));
                     return;

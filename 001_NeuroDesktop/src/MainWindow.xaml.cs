@@ -110,6 +110,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // panel collapsed.
         var animationVersion = ++_filesAnimationVersion;
         FilesChevron.Text = _preferences.FilesExpanded ? "\uE70E" : "\uE70D";
+        // Read before the animations are removed below, which would restore the local value.
+        var currentOpacity = FilesContent.Opacity;
         // Passing null removes any running animation, so the local Opacity and Y values set below
         // are not overridden by an earlier one.
         FilesContent.BeginAnimation(UIElement.OpacityProperty, null);
@@ -146,7 +148,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
         // The collapse fades from the current opacity, so interrupting a half-finished expand
         // doesn't snap back to fully visible first.
-        var fade = new DoubleAnimation { From = FilesContent.Opacity, To = 0, Duration = duration };
+        var fade = new DoubleAnimation { From = currentOpacity, To = 0, Duration = duration };
         fade.Completed += (_, _) =>
         {
             // Stale completion: a newer ApplyFilesPanelState call has taken over.
@@ -376,9 +378,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 return true;
             }
 
-            // Otherwise a bitmap is re-encoded as a single-frame PNG on the thread pool.
+            // Otherwise a bitmap is frozen, so another thread may read it, and re-encoded as a
+            // single-frame PNG on the thread pool.
             if (data.GetDataPresent(DataFormats.Bitmap, true) && data.GetData(DataFormats.Bitmap, true) is BitmapSource bitmap)
             {
+                bitmap.Freeze();
                 await Task.Run(() =>
                 {
                     var encoder = new PngBitmapEncoder();

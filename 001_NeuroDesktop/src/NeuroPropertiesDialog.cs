@@ -145,7 +145,7 @@ internal sealed class NeuroPropertiesDialog : Window
         // Path.GetDirectoryName returns null for a drive root such as "C:\", so the target itself
         // is shown then.
         dialog.AddDetail("Location", Path.GetDirectoryName(target) ?? target);
-        if (!directory && info is FileInfo file) dialog.AddDetail("Size", FormatSize(file.Length));
+        if (!directory && info.Exists && info is FileInfo file) dialog.AddDetail("Size", FormatSize(file.Length));
         if (info.Exists)
         {
             dialog.AddDetail("Created", info.CreationTime.ToString("f"));
@@ -196,13 +196,14 @@ internal sealed class NeuroPropertiesDialog : Window
             // silently, leaving the dialog open with no change.
             if (string.IsNullOrWhiteSpace(name) || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) return;
             var destination = Path.Combine(Path.GetDirectoryName(target)!, name);
-            // The comparison ignores case, so a rename that only changes case, such as "a.txt" to
-            // "A.txt", is treated as no rename and no move happens.
-            if (!string.Equals(destination, target, StringComparison.OrdinalIgnoreCase))
+            // The comparison keeps case, so a rename that only changes case, such as "a.txt" to
+            // "A.txt", is moved too.
+            if (!string.Equals(destination, target, StringComparison.Ordinal))
             {
                 // An existing file or folder of the new name stops Apply before anything is moved
-                // or changed.
-                if (File.Exists(destination) || Directory.Exists(destination)) return;
+                // or changed; a case-only rename finds the item itself there and goes on.
+                if (!string.Equals(destination, target, StringComparison.OrdinalIgnoreCase) &&
+                    (File.Exists(destination) || Directory.Exists(destination))) return;
                 if (directory) Directory.Move(target, destination); else File.Move(target, destination);
             }
 
@@ -312,7 +313,8 @@ internal sealed class NeuroPropertiesDialog : Window
     }
 
     /// <summary>
-    /// Unlike AddTool, this handler lets exceptions from the action propagate.
+    /// Unlike AddTool, this handler lets exceptions from the action propagate, except file errors
+    /// such as an item in use or access denied, which are shown and leave the dialog open.
     /// </summary>
     private void AddAction(string text, bool accent, Action action)
     {
@@ -320,7 +322,14 @@ internal sealed class NeuroPropertiesDialog : Window
         // Only buttons after the first get an 8-unit left gap; for Cancel then Apply, Apply gets
         // the gap.
         if (_actions.Children.Count > 0) button.Margin = new Thickness(8, 0, 0, 0);
-        button.Click += (_, _) => action();
+        button.Click += (_, _) =>
+        {
+            try { action(); }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+            {
+                System.Windows.MessageBox.Show(this, error.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+        };
         _actions.Children.Add(button);
     }
 

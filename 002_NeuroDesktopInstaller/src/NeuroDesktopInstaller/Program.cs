@@ -74,8 +74,8 @@ static class Program
 
         Directory.CreateDirectory(installDirectory);
         // The trailing separator makes the prefix check exact: "C:\Neuro2\x" does not pass as
-        // inside "C:\Neuro".
-        string directoryPrefix = Path.GetFullPath(installDirectory) + Path.DirectorySeparatorChar;
+        // inside "C:\Neuro". One the folder already ends with, as a drive root does, is not doubled.
+        string directoryPrefix = Path.GetFullPath(installDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         using (var payload = typeof(Program).Assembly.GetManifestResourceStream("NeuroDesktop.Payload.zip")
             ?? throw new InvalidOperationException("The installer payload is missing."))
         using (var archive = new ZipArchive(payload, ZipArchiveMode.Read))

@@ -31,6 +31,10 @@ public class InstallerTests(XvfbDisplay display) : IClassFixture<XvfbDisplay>
         Assert.Equal(0, Finish(host.Start(SetupExe, "/quiet")).ExitCode);
         Assert.True(File.Exists(appExe));
         Assert.False(Directory.Exists(host.DefaultInstallFolder));
+
+        string slashed = Path.Combine(host.Folder, "Slashed") + Path.DirectorySeparatorChar;
+        Assert.Equal(0, Finish(host.Start(SetupExe, "/quiet", "/no-register", $"/dir=\"{slashed}\"")).ExitCode);
+        Assert.True(File.Exists(Path.Combine(slashed, "Neuro Desktop.exe")));
     }
 
     [Fact]
