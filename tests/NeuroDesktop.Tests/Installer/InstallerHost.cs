@@ -36,7 +36,7 @@ public sealed class XvfbDisplay : IDisposable
 public sealed class InstallerHost : IDisposable
 {
     public static readonly string Root = FindRoot();
-    public static readonly string SetupExe = Built("002_NeuroDesktopInstaller/src/bin/{0}/net48/Neuro Desktop Setup.exe");
+    public static readonly string SetupExe = Built("src/NeuroDesktopInstaller/bin/{0}/net48/Neuro Desktop Setup.exe");
     static readonly string LauncherExe = Built("stubs/ShortcutLauncher/bin/{0}/net48/ShortcutLauncher.exe");
 
     readonly string display;
