@@ -281,11 +281,10 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             return;
         }
 
-        var autoSortPreference = _preferences.AutomaticOrganization;
         // Non-shortcut files are sorted only outside shell preview and only when the user enabled
         // automatic organization.
         if (!IsShellPreview &&
-            autoSortPreference &&
+            _preferences.AutomaticOrganization &&
             _pendingOrganization.TryAdd(sourcePath, 0))
         {
             _ = OrganizeNewFileAsync(sourcePath);
@@ -567,18 +566,18 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         // found.
         EnumWindows((window, _) =>
         {
-            var definition = FindWindowEx(
+            var defaultView = FindWindowEx(
                 window,
                 IntPtr.Zero,
                 "SHELLDLL_DefView",
                 null);
-            if (definition == IntPtr.Zero)
+            if (defaultView == IntPtr.Zero)
             {
                 return true;
             }
 
             desktopListView = FindWindowEx(
-                definition,
+                defaultView,
                 IntPtr.Zero,
                 "SysListView32",
                 "FolderView");

@@ -338,7 +338,7 @@ namespace NeuroDesktop {
             var duration = MotionDuration(210);
             // Bumping the shared version makes any hide still fading out skip its completion
             // handler, so it cannot collapse the panel reopened here.
-            var animationVersion = ++_settingsAnimationVersion;
+            _settingsAnimationVersion++;
             // Clearing running animations first lets the starting values below take effect;
             // otherwise a half-finished hide animation would keep controlling opacity and offset.
             SettingsPanel.BeginAnimation(UIElement.OpacityProperty, null);

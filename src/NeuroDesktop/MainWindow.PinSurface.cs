@@ -22,7 +22,6 @@ using WpfButton = System.Windows.Controls.Button;
 using WpfColorConverter = System.Windows.Media.ColorConverter;
 using WpfPoint = System.Windows.Point;
 using WpfClipboard = System.Windows.Clipboard;
-using copypath = System.Windows.Clipboard;
 using WpfDataObject = System.Windows.DataObject;
 using WpfDragDrop = System.Windows.DragDrop;
 using WpfDragDropEffects = System.Windows.DragDropEffects;

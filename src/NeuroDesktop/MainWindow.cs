@@ -35,7 +35,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 {
     private void OpenPinIncline(PinSection section, Button anchor)
     {
-        var version = ++_pinInclineAnimationVersion;
+        _pinInclineAnimationVersion++;
         PinInclineSurface.BeginAnimation(OpacityProperty, null);
         PinInclineScale.BeginAnimation(ScaleTransform.ScaleXProperty, null);
         PinInclineScale.BeginAnimation(ScaleTransform.ScaleYProperty, null);
@@ -293,8 +293,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private void ApplyClockPreferences()
     {
-        var time = ClockTimeText;
-        var date = ClockDateText;
         (double TimeSize, double DateSize) size = _preferences.ClockSize switch
         {
             "small" => (58, 14),
@@ -302,8 +300,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             _ => (82, 17)
         };
 
-        time.FontSize = size.TimeSize;
-        date.FontSize = size.DateSize;
+        ClockTimeText.FontSize = size.TimeSize;
+        ClockDateText.FontSize = size.DateSize;
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CurrentTime)));
         ApplyClockPositionOverride();
         Dispatcher.BeginInvoke((Action)ApplyClockContrast, DispatcherPriority.Loaded);

@@ -29,7 +29,6 @@ using System.Threading.Tasks;
 using System.Windows.Interop;
 using Forms = System.Windows.Forms;
 using Orientation = System.Windows.Controls.Orientation;
-using UserPreferences = NeuroDesktop.DesktopPreferences;
 using WinPoint = System.Windows.Point;
 
 namespace NeuroDesktop;
